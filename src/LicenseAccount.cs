@@ -732,7 +732,7 @@ internal static class LicenseAccount
         {
             string token = Value(state, "token");
             await request("logout", new Dictionary<string, object>(), token);
-            try { ClearSession(token, ""); state = ReadState(); moved = false; update(); message.Text = T(english, "Вы вышли на этом компьютере.", "Signed out on this computer."); }
+            try { ClearSession(token, ""); StopSessionWatch(); state = ReadState(); moved = false; update(); message.Text = T(english, "Вы вышли на этом компьютере.", "Signed out on this computer."); }
             catch (Exception e) { message.Text = e.Message; }
         };
         // Pick up a sign-out made by another process while the window is open.
