@@ -134,12 +134,12 @@ public sealed class LicenseAccountTests : IDisposable
     }
 
     [Fact]
-    public void SessionWatchEndsWithoutSessionAndClearsRefusedOne()
+    public async Task SessionWatchEndsWithoutSessionAndClearsRefusedOne()
     {
         watcher.Dispose();
         var run = Task.Run(() => LicenseAccount.RunSessionWatch());
-        Assert.True(run.Wait(5000));
-        Assert.Equal(0, run.Result);
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(5000)));
+        Assert.Equal(0, await run);
         SignedIn(StubUrl);
         Assert.Equal("session_expired", Private("PollSession"));
         Assert.False(State().ContainsKey("token"));
