@@ -545,14 +545,19 @@ sealed class SettingsWindow
     }
 
     /// <summary>
-    /// Shows a swatch button for an ACI value in `values`; unparsable or out-of-range values
-    /// display as 7. A pick writes straight into `values`, which Capture never overwrites for these
-    /// keys, so the choice survives a language rebuild.
+    /// Shows a swatch button for an ACI value in `values`; unparsable, empty or out-of-range values
+    /// display as 7 and are stored as 7, so Submit saves the colour that the swatch shows. A pick
+    /// writes straight into `values`, which Capture never overwrites for these keys, so the choice
+    /// survives a language rebuild.
     /// </summary>
     Border ColorChoice(string key, string title)
     {
         int chosen;
-        if (!int.TryParse(V(key, "7"), out chosen) || chosen < 1 || chosen > 255) chosen = 7;
+        if (!int.TryParse(V(key, "7"), out chosen) || chosen < 1 || chosen > 255)
+        {
+            chosen = 7;
+            values[key] = "7";
+        }
         TextBlock label = Text(title, 14, "#202124");
         label.FontWeight = FontWeights.Medium;
         Border swatch = new Border
