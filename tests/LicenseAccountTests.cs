@@ -145,4 +145,19 @@ public sealed class LicenseAccountTests : IDisposable
         Assert.False(State().ContainsKey("token"));
         Assert.Equal("none", Private("PollSession"));
     }
+
+    [Fact]
+    public async Task StopSessionWatchEndsRunningWatcher()
+    {
+        watcher.Dispose();
+        string url = "http://127.0.0.1:" + FreePort();
+        Environment.SetEnvironmentVariable("ZENBETRA_LICENSE_URL", url);
+        SignedIn(url);
+        var run = Task.Run(() => LicenseAccount.RunSessionWatch());
+        await Task.Delay(1000);
+        Assert.False(run.IsCompleted);
+        LicenseAccount.StopSessionWatch();
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(5000)));
+        Assert.Equal(0, await run);
+    }
 }
