@@ -224,7 +224,7 @@ sealed class SettingsWindow
         };
         // Re-enables and focuses the native owner on every close, whether accepted or cancelled,
         // so the host window gets input back.
-        window.Closing += (param0, param1) =>
+        window.Closing += (sender, e) =>
         {
             if (owner != IntPtr.Zero)
             {
@@ -578,7 +578,7 @@ sealed class SettingsWindow
         value.Margin = new Thickness(10, 0, 0, 0);
         content.Children.Add(value);
         pick.Content = content;
-        pick.Click += (param0, param1) =>
+        pick.Click += (sender, e) =>
         {
             // A null result means the palette was closed without a pick, and the current colour is
             // kept.
@@ -651,7 +651,7 @@ sealed class SettingsWindow
         Button close = Button("×", false);
         close.Padding = new Thickness(8, 2, 8, 2);
         close.FontSize = 22;
-        close.Click += (param0, param1) => dialog.Close();
+        close.Click += (sender, e) => dialog.Close();
         Grid.SetColumn(close, 1);
         top.Children.Add(close);
         content.Children.Add(top);
@@ -679,7 +679,7 @@ sealed class SettingsWindow
                 FocusVisualStyle = null,
                 Template = swatchTemplate
             };
-            swatch.Click += (param0, param1) =>
+            swatch.Click += (sender, e) =>
             {
                 picked = chosen;
                 dialog.Close();
@@ -794,7 +794,7 @@ sealed class SettingsWindow
             ToolTip = T("Закрыть", "Close")
         };
         dot.Template = (ControlTemplate)XamlReader.Parse("<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='Button'><Ellipse Fill='{TemplateBinding Background}'/></ControlTemplate>");
-        dot.Click += (param0, param1) => window.Close();
+        dot.Click += (sender, e) => window.Close();
         header.Children.Add(dot);
         TextBlock brand = Text("AUTOSTROKE", 13, "#737985");
         brand.FontWeight = FontWeights.SemiBold;
@@ -823,7 +823,7 @@ sealed class SettingsWindow
         Button account = Button(T("Аккаунт", "Account"), false);
         account.Padding = new Thickness(10, 7, 10, 7);
         account.Margin = new Thickness(0, 0, 10, 0);
-        account.Click += (param0, param1) => LicenseAccount.Show(window, en);
+        account.Click += (sender, e) => LicenseAccount.Show(window, en);
         segment.Children.Add(account);
         // One button per language. Clicking the inactive one keeps current edits through Capture,
         // then switches the flag and rebuilds with the new texts. Clicking the active one does
@@ -836,7 +836,7 @@ sealed class SettingsWindow
             language.Background = B(en == choice ? "#FFFFFF" : "#EEF0F4");
             language.Foreground = B(en == choice ? "#202124" : "#858A94");
             language.ToolTip = choice ? "English" : "Русский";
-            language.Click += (param0, param1) =>
+            language.Click += (sender, e) =>
             {
                 if (en == choice) return;
                 Capture();
@@ -919,7 +919,7 @@ sealed class SettingsWindow
             move.Padding = new Thickness(5, 6, 5, 6);
             move.Background = B("#E8E9ED");
             move.Margin = new Thickness(0, 0, 0, 8);
-            move.Click += (param0, param1) =>
+            move.Click += (sender, e) =>
             {
                 int i = priority.SelectedIndex, next = i + step;
                 if (i < 0 || next < 0 || next >= colors.Count) return;
@@ -936,8 +936,8 @@ sealed class SettingsWindow
         appearance.Children.Add(Text(T("Выше в списке — приоритет на шов.", "Higher in the list gets priority for the gap."), 11, "#737985"));
         // The ordering list is only editable while 1010 is on, and its initial state follows the
         // toggle.
-        toggles["1010"].Checked += (param0, param1) => order.IsEnabled = true;
-        toggles["1010"].Unchecked += (param0, param1) => order.IsEnabled = false;
+        toggles["1010"].Checked += (sender, e) => order.IsEnabled = true;
+        toggles["1010"].Unchecked += (sender, e) => order.IsEnabled = false;
         order.IsEnabled = toggles["1010"].IsChecked == true;
         body.Children.Add(Card(T("Оформление", "Appearance"), appearance));
 
@@ -973,9 +973,9 @@ sealed class SettingsWindow
         report.Children.Add(depthRow);
         depthRow.Visibility = toggles["IncludeDepth"].IsChecked == true ?
             Visibility.Visible : Visibility.Collapsed;
-        toggles["IncludeDepth"].Checked += (param0, param1) =>
+        toggles["IncludeDepth"].Checked += (sender, e) =>
             depthRow.Visibility = Visibility.Visible;
-        toggles["IncludeDepth"].Unchecked += (param0, param1) =>
+        toggles["IncludeDepth"].Unchecked += (sender, e) =>
             depthRow.Visibility = Visibility.Collapsed;
         // Converts the stored metres back into the selected depth unit for display, the inverse of
         // Capture. For example, .1524 with inches shows 6. Changing the unit combo afterwards
@@ -994,7 +994,7 @@ sealed class SettingsWindow
         browse.Margin = new Thickness(0, 10, 0, 0);
         browse.Background = B("#E5E8EF");
         browse.Foreground = B("#343943");
-        browse.Click += (param0, param1) =>
+        browse.Click += (sender, e) =>
         {
             // Only existing .xlsx files can be chosen; the path goes into field 1023, which Submit
             // checks again when the Excel option is on.
@@ -1023,7 +1023,7 @@ sealed class SettingsWindow
         run.IsDefault = true;
         run.HorizontalAlignment = HorizontalAlignment.Right;
         run.VerticalAlignment = VerticalAlignment.Center;
-        run.Click += (param0, param1) => Submit();
+        run.Click += (sender, e) => Submit();
         foot.Children.Add(run);
         Grid.SetRow(foot, 2);
         root.Children.Add(foot);
