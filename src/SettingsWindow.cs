@@ -667,7 +667,6 @@ sealed class SettingsWindow
         // gets a dark, thicker border.
         Func<int, Button> makeSwatch = index =>
         {
-            int chosen = index;
             Button swatch = new Button
             {
                 Width = 20, Height = 20, Margin = new Thickness(1),
@@ -681,7 +680,7 @@ sealed class SettingsWindow
             };
             swatch.Click += (sender, e) =>
             {
-                picked = chosen;
+                picked = index;
                 dialog.Close();
             };
             return swatch;
