@@ -107,13 +107,13 @@ sealed class SettingsWindow
     }
 
     /// <summary>
-    /// `request` is the INI path from the command line. Values are read before the window exists
+    /// `path` is the INI path from the command line. Values are read before the window exists
     /// because Build needs them, and Build is called last, after the resources its styles rely on
     /// are in place.
     /// </summary>
-    public SettingsWindow(string request)
+    public SettingsWindow(string path)
     {
-        file = Path.GetFullPath(request);
+        file = Path.GetFullPath(path);
         profile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "WO", "settings.ini");
