@@ -440,7 +440,7 @@ internal static class LicenseAccount
             FontSize = 14, FontWeight = primary ? FontWeights.SemiBold : FontWeights.Normal, Padding = new Thickness(18, 0, 18, 0), Margin = new Thickness(0),
             Background = Brush(primary ? "#007AFF" : "#F0F2F6"),
             Foreground = Brush(primary ? "#FFFFFF" : "#626976"),
-            BorderThickness = new Thickness(0), Cursor = System.Windows.Input.Cursors.Hand
+            BorderThickness = new Thickness(0), Cursor = Cursors.Hand
         };
     }
     private static Style FieldStyle(string type)
@@ -474,11 +474,11 @@ internal static class LicenseAccount
         // Native chromeless dialogs draw no built-in caption buttons.
         var lightTemplate = (ControlTemplate)XamlReader.Parse("<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='Button'><Ellipse Fill='{TemplateBinding Background}'/></ControlTemplate>");
         var close = new Button { Width = 16, Height = 16, Background = Brush("#FF6058"), BorderThickness = new Thickness(0), Template = lightTemplate, Margin = new Thickness(0, 0, 9, 0), ToolTip = T(english, "Закрыть", "Close"), Cursor = Cursors.Hand };
-        System.Windows.Automation.AutomationProperties.SetName(close, T(english, "Закрыть окно", "Close window"));
+        AutomationProperties.SetName(close, T(english, "Закрыть окно", "Close window"));
         close.Click += delegate { window.Close(); };
         controls.Children.Add(close);
         var minimize = new Button { Width = 16, Height = 16, Background = Brush("#FFBD2E"), BorderThickness = new Thickness(0), Template = lightTemplate, ToolTip = T(english, "Свернуть", "Minimize"), Cursor = Cursors.Hand };
-        System.Windows.Automation.AutomationProperties.SetName(minimize, T(english, "Свернуть окно", "Minimize window"));
+        AutomationProperties.SetName(minimize, T(english, "Свернуть окно", "Minimize window"));
         minimize.Click += delegate { window.WindowState = WindowState.Minimized; };
         controls.Children.Add(minimize);
         titleBar.Children.Add(controls);
